@@ -11,7 +11,7 @@ namespace PellaNia.Tracker.Core;
 /// </summary>
 public sealed record EngineState
 {
-    public Game Game { get; init; } = Game.None;
+    public Game Game { get; init; } = Game.Unknown;
     public bool GameRunning { get; init; }
 
     /// <summary>The leg being covered, or null between jobs / at a depot.</summary>

@@ -6,6 +6,29 @@ using PellaNia.Tracker.Telemetry;
 
 namespace PellaNia.Tracker.Core;
 
+/// <summary>What the hub answered to a job POST.</summary>
+public enum PostOutcome
+{
+	/// <summary>201: stored now.</summary>
+	Created,
+	/// <summary>200: the hub had this job already.</summary>
+	Duplicate,
+	/// <summary>401: the token was removed.</summary>
+	Unauthorized,
+	/// <summary>400/422: refused for good; never retried.</summary>
+	Rejected,
+	/// <summary>Anything else, or no answer: keep it queued.</summary>
+	TryLater,
+}
+
+/// <summary>What GET /me said of the stored token.</summary>
+public enum TokenState
+{
+	Valid,
+	Revoked,
+	Unreachable,
+}
+
 /// <summary>Outcome of a job POST.</summary>
 public sealed record PostResult(PostOutcome Outcome, string? Detail = null);
 

@@ -32,8 +32,8 @@ public static class JobPayloadMapper
             ClientJobId = clientJobId,
             Game = job.Game switch
             {
-                PellaNia.Tracker.Telemetry.Game.EuroTruckSimulator2 => "ets2",
-                PellaNia.Tracker.Telemetry.Game.AmericanTruckSimulator => "ats",
+                PellaNia.Tracker.Telemetry.Game.Ets2 => "ets2",
+                PellaNia.Tracker.Telemetry.Game.Ats => "ats",
                 _ => "ats",
             },
             Status = delivered ? "delivered" : "cancelled",
@@ -88,8 +88,8 @@ public static class JobPayloadMapper
         if (job.TruckBrand.Length + job.TruckName.Length + job.LicensePlate.Length == 0)
             return null;
         return new TruckInfo(
-            Brand: NullIfEmpty(job.TruckBrand), Model: NullIfEmpty(job.TruckName), LicensePlate: NullIfEmpty(job.LicensePlate),
-            Odometer: Positive(done.OdometerKm), Wear: WearOf(done));
+            Brand: NullIfEmpty(job.TruckBrand), Name: NullIfEmpty(job.TruckName), Plate: NullIfEmpty(job.LicensePlate),
+            OdometerKm: Positive(done.OdometerKm), Wear: WearOf(done));
     }
 
     /// <summary>

@@ -13,6 +13,8 @@ public sealed class Outbox : IDisposable
     private static readonly TimeSpan MaxDelay = TimeSpan.FromMinutes(5);
 
     private readonly SqliteConnection db;
+    // The engine's read and send loops share this outbox, and a connection runs one command at a time.
+    private readonly Lock gate = new();
 
     public Outbox(string path)
     {
@@ -51,6 +53,7 @@ public sealed class Outbox : IDisposable
     /// </summary>
     public IReadOnlyList<OutboxItem> Due(DateTimeOffset now, int limit = 20)
     {
+        using var held = gate.EnterScope();
         using var cmd = db.CreateCommand();
         cmd.CommandText = """
             SELECT id, payload, attempts FROM outbox
@@ -106,6 +109,7 @@ public sealed class Outbox : IDisposable
 
     private void Run(string sql, params (string Name, object Value)[] args)
     {
+        using var held = gate.EnterScope();
         using var cmd = db.CreateCommand();
         cmd.CommandText = sql;
         foreach (var (name, value) in args)
@@ -115,6 +119,7 @@ public sealed class Outbox : IDisposable
 
     private T Scalar<T>(string sql, params (string Name, object Value)[] args)
     {
+        using var held = gate.EnterScope();
         using var cmd = db.CreateCommand();
         cmd.CommandText = sql;
         foreach (var (name, value) in args)

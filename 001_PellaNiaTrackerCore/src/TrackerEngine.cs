@@ -192,7 +192,7 @@ public sealed class TrackerEngine
                     && State.Connection == Connection.Ok && !State.UsesTrucky)
                 {
                     var s = latest;
-                    if (s is not null && !s.Paused && s.Game != Game.None)
+                    if (s is not null && !s.Paused && s.Game != Game.Unknown)
                     {
                         // The next time is set only when a report is actually sent, so paused or
                         // missing data brings a retry on the very next pass.

@@ -12,14 +12,6 @@ public enum Game
     Ats,
 }
 
-public enum JobEventKind
-{
-    Started,
-    Delivered,
-    Cancelled,
-    Fined,
-}
-
 public static class TelemetryLayout
 {
     /// <summary>

@@ -2,6 +2,9 @@ namespace PellaNia.Tracker.Telemetry;
 
 /// <summary>
 /// One sample of the SCS telemetry plugin's shared memory, decoded into a friendly shape.
+/// Immutable view of last known telemetry. Units match the SDK / app wire format:
+/// speed in m/s, positions in SDK meters, fuel in liters,
+/// times in game minutes, distances in km.
 /// </summary>
 public sealed record TelemetrySnapshot
 {
@@ -17,26 +20,38 @@ public sealed record TelemetrySnapshot
     public Game Game { get; init; }
     public uint GameVersionMajor { get; init; }
     public uint GameVersionMinor { get; init; }
+    /// <summary>
+    /// Counts game minutes, the same unit as the job start, finish and delivery times below.
+    /// </summary>
     public uint GameTimeMinutes { get; init; }
 
     // --- Truck ---
+    /// <summary>
+    /// String members default to empty rather than null, so readers can compare or display them
+    /// without null checks.
+    /// </summary>
     public string TruckBrand { get; init; } = "";
     public string TruckName { get; init; } = "";
     public string LicensePlate { get; init; } = "";
-    /// <summary>Metres per second.</summary>
+    /// <summary>Speed in meters per second.</summary>
     public float SpeedMetersPerSecond { get; init; }
-    /// <summary>
-    /// The wear values are stored as the game reports them, with no scaling.
-    /// </summary>
+    /// <summary>Fuel in liters.</summary>
     public float Fuel { get; init; }
     /// <summary>Kilometres.</summary>
     public float OdometerKm { get; init; }
+    /// <summary>
+    /// The wear values are stored as the game reports them, with no scaling.
+    /// </summary>
     public float WearEngine { get; init; }
     public float WearTransmission { get; init; }
     public float WearCabin { get; init; }
     public float WearChassis { get; init; }
     public float WearWheels { get; init; }
-    /// <summary>World position in game units.</summary>
+    /// <summary>
+    /// World position in game units.
+    /// Coordinates are double while most other measures are float, keeping precision for large
+    /// world positions.
+    /// </summary>
     public double X { get; init; }
     public double Y { get; init; }
     public double Z { get; init; }
@@ -67,7 +82,10 @@ public sealed record TelemetrySnapshot
     public uint JobDeliveredDeliveryTimeMinutes { get; init; }
     public float JobDeliveredDistanceKm { get; init; }
     public float JobDeliveredCargoDamage { get; init; }
-    /// <summary>Final revenue, in the game's currency.</summary>
+    /// <summary>
+    /// Final revenue, in the game's currency.
+    /// Revenue, penalty and fine are signed, unlike JobIncome, which is unsigned.
+    /// </summary>
     public long JobDeliveredRevenue { get; init; }
     public int JobDeliveredEarnedXp { get; init; }
     public long JobCancelledPenalty { get; init; }
@@ -76,6 +94,10 @@ public sealed record TelemetrySnapshot
     public long FineAmount { get; init; }
 
     // --- Render flags ---
+    /// <summary>
+    /// These flags sit beside the matching job and fine values above; check the flag before reading
+    /// those values.
+    /// </summary>
     public bool OnJob { get; init; }
     public bool JobFinished { get; init; }
     public bool JobCancelled { get; init; }
