@@ -28,7 +28,7 @@ public class EngineTests
         lock (hub.Requests) return hub.Requests.Count(r => r.Path == "/api/tracker/" + route);
     }
 
-    private static async Task<(EngineState State, List<EngineState> Seen)> Run(FakeHub hub, TelemetrySnapshot[] game, Func<EngineState, bool> until)
+    private static async Task<(EngineState State, List<EngineState> Seen)> Run(FakeHub hub, TelemetrySnapshot?[] game, Func<EngineState, bool> until)
     {
         using var outbox = TempOutbox(out _);
         var engine = new TrackerEngine(new ListSource(game), outbox, new HubClient(hub.Client(), "tok"), () => DateTimeOffset.UtcNow,
@@ -55,10 +55,30 @@ public class EngineTests
         var report = Assert.Single(hub.Requests, r => r.Path == "/api/tracker/jobs").Body;
         Assert.Contains("\"cargo\":\"Apples\"", report);
         Assert.Contains("\"finesTotal\":250", report);
+        Assert.Contains("\"maxSpeedKph\":90,", report);
         Assert.Contains("\"route\":[[0,20],[500,20],[1000,20],[1500,20]]", report);
         Assert.Contains(hub.Requests, r => r.Path == "/api/tracker/position" && r.Body.Contains("\"game\":\"ets2\""));
         Assert.Contains(seen, s => s is { GameRunning: true, Game: Game.Ets2 } && s.Job == new JobInProgress("Apples", "Berlin", "Prague"));
         Assert.Equal((Connection.Ok, "Ann", "Haulers", 0, null), (state.Connection, state.AccountName, state.CountingFor, state.Refused, state.Job));
+    }
+
+    [Fact]
+    public async Task A_game_closed_mid_job_forgets_the_job()
+    {
+        var hub = Hub();
+        TelemetrySnapshot?[] game =
+        [
+            Idle, Job.At(0), Job.At(500) with { Fined = true, FineAmount = 900 }, null,
+            // Back mid-job with other flags: a new baseline, not a cancel or a fine of the old job.
+            Job.At(500) with { JobCancelled = true }, Job.At(600) with { JobCancelled = true, JobDelivered = true },
+            .. Enumerable.Repeat(Idle with { JobCancelled = true, JobDelivered = true }, 10),
+        ];
+        await Run(hub, game, s => s is { GameRunning: false, Pending: 0, LastSent: not null });
+
+        var report = Assert.Single(hub.Requests, r => r.Path == "/api/tracker/jobs").Body;
+        Assert.Contains("\"status\":\"delivered\"", report);
+        Assert.DoesNotContain("startedAt", report);
+        Assert.DoesNotContain("finesTotal", report);
     }
 
     [Theory]

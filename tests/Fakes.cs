@@ -23,14 +23,14 @@ sealed class FakeHub(Func<HttpRequestMessage, string, HttpResponseMessage> answe
     }
 }
 
-/// <summary>A game that plays the given samples, then is closed.</summary>
-sealed class ListSource(params TelemetrySnapshot[] samples) : ISnapshotSource
+/// <summary>A game that plays the given samples, where null is a closed game, then is closed.</summary>
+sealed class ListSource(params TelemetrySnapshot?[] samples) : ISnapshotSource
 {
     private int next;
 
     public bool TryRead(out TelemetrySnapshot snapshot)
     {
-        snapshot = next < samples.Length ? samples[next++] : null!;
+        snapshot = next < samples.Length ? samples[next++]! : null!;
         return snapshot is not null;
     }
 

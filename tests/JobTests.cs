@@ -103,43 +103,4 @@ public class JobTests
         t.Add(2_000_240, 0);
         Assert.Equal(1002, t.Finish(double.NaN, 0).Count);
     }
-
-    [Fact]
-    public void Recorder_queues_one_report_from_start_to_delivery_with_fines_route_and_top_speed()
-    {
-        using var outbox = TempOutbox(out _);
-        var recorder = new JobRecorder(outbox, _ => { });
-        recorder.OnSnapshot(Idle, T0);
-        recorder.OnSnapshot(Job.At(0), T0.AddSeconds(1));
-        recorder.OnSnapshot(Job.At(500, 25), T0.AddSeconds(2));
-        recorder.OnSnapshot(Job.At(1000, -20) with { Fined = true, FineAmount = 250 }, T0.AddSeconds(3));
-        recorder.OnSnapshot(Job.At(1500) with { Fined = true, JobDelivered = true, JobDeliveredRevenue = 5200 }, T0.AddSeconds(4));
-        recorder.OnSnapshot(Idle with { Fined = true, JobDelivered = true }, T0.AddSeconds(5));
-
-        var job = Assert.Single(outbox.Due(T0.AddSeconds(5))).Job;
-        Assert.Equal(("delivered", "Apples", 5200L, 250L, 90f), (job.Status, job.Cargo, job.Revenue, job.FinesTotal, job.MaxSpeedKph));
-        Assert.Equal((T0.AddSeconds(1), T0.AddSeconds(4)), (job.StartedAt, job.FinishedAt));
-        Assert.Equal([[0, 20], [500, 20], [1000, 20], [1500, 20]], job.Route!);
-    }
-
-    [Fact]
-    public void Recorder_forgets_a_job_when_the_game_closes()
-    {
-        using var outbox = TempOutbox(out _);
-        var recorder = new JobRecorder(outbox, _ => { });
-        recorder.OnSnapshot(Idle, T0);
-        recorder.OnSnapshot(Job.At(0), T0);
-        recorder.OnSnapshot(Job.At(500) with { Fined = true, FineAmount = 900 }, T0);
-        recorder.GameClosed();
-
-        // The game comes back mid-job and the job is delivered.
-        recorder.OnSnapshot(Job.At(800), T0);
-        recorder.OnSnapshot(Job.At(900) with { JobDelivered = true }, T0);
-
-        var job = Assert.Single(outbox.Due(T0)).Job;
-        Assert.Null(job.StartedAt);
-        Assert.Null(job.FinesTotal);
-        Assert.Null(job.SourcePos);
-        Assert.Null(job.Route);
-    }
 }
