@@ -34,29 +34,16 @@ public class JobTests
 
         var c = Map(JobEventKind.Cancelled, Done, Job with { Game = Game.Ats, CargoDamage = 0.3f }, route: [[10, 20]])!;
         Assert.Equal(("ats", "cancelled", 800L, 0.3f), (c.Game, c.Status, c.CancelPenalty, c.CargoDamage));
-        Assert.Null(c.Revenue);
-        Assert.Null(c.Xp);
-        Assert.Null(c.DistanceKm);
-        Assert.Null(c.SourcePos);
-        Assert.Null(c.DestinationPos);
-        Assert.Null(c.GameStartMinute);
-        Assert.Null(c.FinesTotal);
-        Assert.Null(c.MaxSpeedKph);
-        Assert.Null(c.Route);
+        Assert.All(new object?[] { c.Revenue, c.Xp, c.DistanceKm, c.SourcePos, c.DestinationPos, c.GameStartMinute, c.FinesTotal, c.MaxSpeedKph, c.Route }, Assert.Null);
     }
 
     [Fact]
     public void Mapper_turns_empty_readings_into_nulls_drops_bad_wear_and_clamps_damage()
     {
-        var job = Job with { CargoMassKg = 0, JobIncome = 0, PlannedDistanceKm = 0, CompanySource = "" , CitySourceId = "", CitySource = "" };
+        var job = Job with { CargoMassKg = 0, JobIncome = 0, PlannedDistanceKm = 0, CompanySource = "", CitySourceId = "", CitySource = "" };
         var d = Map(JobEventKind.Delivered, Done with { JobDeliveredDistanceKm = float.NaN, JobDeliveredCargoDamage = 1.3f, WearCabin = 1.5f, OdometerKm = 0 },
             job, topSpeed: float.NaN)!;
-        Assert.Null(d.CargoMassKg);
-        Assert.Null(d.Income);
-        Assert.Null(d.PlannedDistanceKm);
-        Assert.Null(d.DistanceKm);
-        Assert.Null(d.MaxSpeedKph);
-        Assert.Null(d.Source);
+        Assert.All(new object?[] { d.CargoMassKg, d.Income, d.PlannedDistanceKm, d.DistanceKm, d.MaxSpeedKph, d.Source }, Assert.Null);
         Assert.Equal(new TruckInfo("Volvo", "FH16", "PN 123"), d.Truck);
         Assert.Equal(1f, d.CargoDamage);
 
