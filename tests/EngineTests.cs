@@ -87,7 +87,7 @@ public class EngineTests
     public async Task A_refused_token_stops_uploads_and_keeps_the_report(int me, int jobs, int posted)
     {
         var hub = Hub(me, jobs);
-        var (state, _) = await Run(hub, DeliveredJob(), s => s is { GameRunning: false, Pending: 1, Connection: Connection.TokenRefused });
+        await Run(hub, DeliveredJob(), s => s is { GameRunning: false, Pending: 1, Connection: Connection.TokenRefused });
 
         Assert.Equal(posted, Count(hub, "jobs"));
         if (me == 401)
