@@ -85,6 +85,7 @@ public class TelemetryTests
         Assert.Equal(JobEventKind.Delivered, done.Kind);
         Assert.Equal("Apples", done.Job.Cargo);
         Assert.Equal("", done.Snapshot.Cargo);
+        Assert.Empty(Kinds(d, Off));
 
         d.Next(On with { Fined = true, JobDelivered = true, Cargo = "Steel" });
         var cancelled = Assert.Single(d.Next(Off with { Fined = true, JobDelivered = true, JobCancelled = true }));

@@ -5,11 +5,11 @@ public enum JobEventKind
 {
     /// <summary><c>OnJob</c> went 0 → 1.</summary>
     Started,
-    /// <summary><c>JobDelivered</c> changed.</summary>
+    /// <summary><c>JobDelivered</c> went 0 → 1.</summary>
     Delivered,
-    /// <summary><c>JobCancelled</c> changed.</summary>
+    /// <summary><c>JobCancelled</c> went 0 → 1.</summary>
     Cancelled,
-    /// <summary><c>Fined</c> changed.</summary>
+    /// <summary><c>Fined</c> went 0 → 1.</summary>
     Fined,
 }
 

@@ -35,15 +35,14 @@ public sealed class JobEventDetector
         if (!prev.OnJob && current.OnJob)
             events.Add(new JobEvent(JobEventKind.Started, current, current));
 
-        // Compared with != rather than a rising edge, so the flag dropping back to 0 also yields a
-        // Delivered event.
-        if (prev.JobDelivered != current.JobDelivered)
+        // Rising edges too, so a flag dropping back to 0 after the job ended yields no second event.
+        if (!prev.JobDelivered && current.JobDelivered)
             events.Add(new JobEvent(JobEventKind.Delivered, current, lastOnJob!));
 
-        if (prev.JobCancelled != current.JobCancelled)
+        if (!prev.JobCancelled && current.JobCancelled)
             events.Add(new JobEvent(JobEventKind.Cancelled, current, lastOnJob!));
 
-        if (prev.Fined != current.Fined)
+        if (!prev.Fined && current.Fined)
             events.Add(new JobEvent(JobEventKind.Fined, current, lastOnJob!));
 
         // Once OnJob drops back off, forget the last on-job sample.
