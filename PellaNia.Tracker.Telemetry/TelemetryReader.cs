@@ -14,7 +14,7 @@ public sealed class TelemetryReader : IDisposable
     /// <summary>
     /// A single buffer is reused on every Read, matching the 4400 bytes Parse requires.
     /// </summary>
-    private readonly byte[] buffer = new byte[4400];
+    private readonly byte[] buffer = new byte[TelemetryLayout.ReadLength];
 
     public bool IsOpen => view is not null;
 
@@ -29,8 +29,8 @@ public sealed class TelemetryReader : IDisposable
         {
             // Opening with read-only rights means this process never writes into the plugin's
             // memory.
-            file = MemoryMappedFile.OpenExisting("Local\\SCSTelemetry", MemoryMappedFileRights.Read);
-            view = file.CreateViewStream(0, 4400, MemoryMappedFileAccess.Read);
+            file = MemoryMappedFile.OpenExisting(TelemetryLayout.MemoryName, MemoryMappedFileRights.Read);
+            view = file.CreateViewStream(0, TelemetryLayout.ReadLength, MemoryMappedFileAccess.Read);
             return true;
         }
         catch (FileNotFoundException)
