@@ -1,4 +1,3 @@
-using System.Linq;
 using PellaNia.Tracker.Telemetry;
 
 namespace PellaNia.Tracker.Core;
@@ -32,8 +31,8 @@ public static class JobPayloadMapper
             ClientJobId = clientJobId,
             Game = job.Game switch
             {
-                PellaNia.Tracker.Telemetry.Game.Ets2 => "ets2",
-                PellaNia.Tracker.Telemetry.Game.Ats => "ats",
+                Game.Ets2 => "ets2",
+                Game.Ats => "ats",
                 _ => "ats",
             },
             Status = delivered ? "delivered" : "cancelled",

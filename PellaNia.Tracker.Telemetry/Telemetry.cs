@@ -1,5 +1,3 @@
-using System.IO.MemoryMappedFiles;
-
 namespace PellaNia.Tracker.Telemetry;
 
 public enum Game
