@@ -82,14 +82,14 @@ public static class TelemetryLayout
     public const int CompanyDestinationId = 0xAFC;
     public const int CompanyDestination = 0xB3C;
     public const int CitySourceId = 0xB7C;
-    /// <summary>
-    /// Job market and fine offence strings are 32 bytes each, not StringSize; FineOffence starts
-    /// right where JobMarket ends, at 0xD4C + 0x20 = 0xD6C.
-    /// </summary>
     public const int CitySource = 0xBBC;
     public const int CompanySourceId = 0xBFC;
     public const int CompanySource = 0xC3C;
     public const int LicensePlate = 0xC8C;
+    /// <summary>
+    /// Job market and fine offence strings are 32 bytes each, not StringSize; FineOffence starts
+    /// right where JobMarket ends, at 0xD4C + 0x20 = 0xD6C.
+    /// </summary>
     public const int JobMarket = 0xD4C;
     public const int JobMarketSize = 0x20;
     public const int FineOffence = 0xD6C;
